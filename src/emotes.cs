@@ -378,6 +378,102 @@ namespace MelveZo
     }
 
     /// <summary>
+    /// One decoded emote image with its own 32 bpp bitmaps, one for each frame, so no stream or
+    /// byte array stays tied to them. PNG, GIF and JPEG go through System.Drawing; WebP, which it
+    /// cannot read, through ImageSharp, which reads still WebP only.
+    /// </summary>
+    internal sealed class EmoteSprite : IDisposable
+    {
+        private const int FrameDelayTag = 0x5100;
+        private readonly Bitmap[] frames;
+        /// <summary>
+        /// Milliseconds each frame stays; a missing or zero GIF delay counts as 100 ms.
+        /// </summary>
+        private readonly int[] delays;
+        private readonly long loop;
+
+        private EmoteSprite(Bitmap[] frames, int[] delays)
+        {
+            this.frames = frames;
+            this.delays = delays;
+            foreach (int delay in delays) loop += delay;
+        }
+
+        internal int Width { get { return frames[0].Width; } }
+        internal int Height { get { return frames[0].Height; } }
+        internal bool Animated { get { return frames.Length > 1; } }
+        internal long ByteSize { get { return (long)Width * Height * 4 * frames.Length; } }
+
+        /// <summary>
+        /// Throws on anything it cannot decode, an animated WebP included.
+        /// </summary>
+        internal static EmoteSprite Decode(byte[] bytes)
+        {
+            if (bytes.Length >= 12 && bytes[0] == 'R' && bytes[1] == 'I' && bytes[2] == 'F' && bytes[3] == 'F'
+                && bytes[8] == 'W' && bytes[9] == 'E' && bytes[10] == 'B' && bytes[11] == 'P') return DecodeWebP(bytes);
+            using (var stream = new System.IO.MemoryStream(bytes))
+            using (var image = Image.FromStream(stream))
+            {
+                bool timed = Array.IndexOf(image.FrameDimensionsList, FrameDimension.Time.Guid) >= 0;
+                int count = timed ? image.GetFrameCount(FrameDimension.Time) : 1;
+                byte[] times = null;
+                if (count > 1 && Array.IndexOf(image.PropertyIdList, FrameDelayTag) >= 0) times = image.GetPropertyItem(FrameDelayTag).Value;
+                var frames = new Bitmap[count];
+                var delays = new int[count];
+                for (int i = 0; i < count; i++)
+                {
+                    if (timed) image.SelectActiveFrame(FrameDimension.Time, i);
+                    frames[i] = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
+                    using (var g = Graphics.FromImage(frames[i]))
+                    {
+                        g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+                        g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
+                    }
+                    int delay = times != null && times.Length >= 4 * i + 4 ? BitConverter.ToInt32(times, 4 * i) * 10 : 0;
+                    delays[i] = delay > 0 ? delay : 100;
+                }
+                return new EmoteSprite(frames, delays);
+            }
+        }
+
+        private static EmoteSprite DecodeWebP(byte[] bytes)
+        {
+            using (var image = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Bgra32>(bytes))
+            {
+                // Bgra32 has the byte order of a 32 bpp ARGB bitmap row.
+                var pixels = new byte[image.Width * image.Height * 4];
+                image.CopyPixelDataTo(pixels);
+                var frame = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
+                BitmapData data = frame.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                for (int y = 0; y < image.Height; y++)
+                    Marshal.Copy(pixels, y * image.Width * 4, data.Scan0 + y * data.Stride, image.Width * 4);
+                frame.UnlockBits(data);
+                return new EmoteSprite(new[] { frame }, new[] { 100 });
+            }
+        }
+
+        /// <summary>
+        /// The frame shown at age milliseconds, looping through the frames by their delays.
+        /// </summary>
+        internal Bitmap Frame(long age)
+        {
+            if (frames.Length == 1) return frames[0];
+            long at = Math.Max(0, age) % loop;
+            for (int i = 0; i < frames.Length; i++)
+            {
+                if (at < delays[i]) return frames[i];
+                at -= delays[i];
+            }
+            return frames[frames.Length - 1];
+        }
+
+        public void Dispose()
+        {
+            foreach (Bitmap frame in frames) frame.Dispose();
+        }
+    }
+
+    /// <summary>
     /// A preview message with one emote per platform and a text part whose null Url makes Get
     /// return null, so it draws as text.
     /// </summary>
