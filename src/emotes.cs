@@ -414,22 +414,25 @@ namespace MelveZo
             using (var stream = new System.IO.MemoryStream(bytes))
             using (var image = Image.FromStream(stream))
             {
-                bool timed = Array.IndexOf(image.FrameDimensionsList, FrameDimension.Time.Guid) >= 0;
-                int count = timed ? image.GetFrameCount(FrameDimension.Time) : 1;
-                byte[] times = null;
-                if (count > 1 && Array.IndexOf(image.PropertyIdList, FrameDelayTag) >= 0) times = image.GetPropertyItem(FrameDelayTag).Value;
+                // GDI+ lists a GIF's frames under time and libgdiplus under page: the first listed
+                // dimension holds them.
+                var dimension = new FrameDimension(image.FrameDimensionsList[0]);
+                int count = image.GetFrameCount(dimension);
                 var frames = new Bitmap[count];
                 var delays = new int[count];
                 for (int i = 0; i < count; i++)
                 {
-                    if (timed) image.SelectActiveFrame(FrameDimension.Time, i);
+                    if (count > 1) image.SelectActiveFrame(dimension, i);
                     frames[i] = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
                     using (var g = Graphics.FromImage(frames[i]))
                     {
                         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                         g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
                     }
-                    int delay = times != null && times.Length >= 4 * i + 4 ? BitConverter.ToInt32(times, 4 * i) * 10 : 0;
+                    // GDI+ lists every frame's delay at once, libgdiplus only the active frame's.
+                    byte[] times = count > 1 && Array.IndexOf(image.PropertyIdList, FrameDelayTag) >= 0 ? image.GetPropertyItem(FrameDelayTag).Value : null;
+                    int at = times != null && times.Length >= 4 * count ? 4 * i : 0;
+                    int delay = times != null && times.Length >= at + 4 ? BitConverter.ToInt32(times, at) * 10 : 0;
                     delays[i] = delay > 0 ? delay : 100;
                 }
                 return new EmoteSprite(frames, delays);

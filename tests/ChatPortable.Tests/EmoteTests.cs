@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using SixLabors.ImageSharp.PixelFormats;
+using Xunit;
+using SharpImage = SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>;
+
+namespace MelveZo.Tests {
+    public class EmoteTests {
+        const string Seven = "https://7tv.io/v3/", Better = "https://api.betterttv.net/3/cached/", Franker = "https://api.frankerfacez.com/v1/";
+        static readonly FakeHandler catalogWeb = CatalogData();
+
+        static FakeHandler CatalogData() {
+            var web = new FakeHandler().Into(Reflect.Get<HttpClient>(null, "client", typeof(EmoteCatalog)));
+            const string files = "\"data\":{\"host\":{\"files\":[{\"name\":\"1x.webp\"},{\"name\":\"2x.webp\"}]}}";
+            const string room = "{\"room\":{\"twitch_id\":456,\"set\":99},\"sets\":{\"99\":{\"emoticons\":[" +
+                "{\"name\":\"Dup\",\"urls\":{\"1\":\"//cdn.frankerfacez.com/emote/99/1\"}},{\"name\":\"Shared\",\"urls\":{\"2\":\"//cdn.frankerfacez.com/emote/98/2\"}}]}}}";
+            web.Replies[Franker + "set/global"] = "{\"default_sets\":[3],\"sets\":{\"3\":{\"emoticons\":[{\"name\":\"Shared\",\"urls\":{\"1\":\"https://cdn.frankerfacez.com/emote/1/1\"}}]}}}";
+            web.Replies[Better + "emotes/global"] = "[{\"id\":\"54fa8f\",\"code\":\"(ditto)\"},{\"id\":\"bad id\",\"code\":\"Nope\"}]";
+            web.Replies[Seven + "emote-sets/global"] = "{\"emotes\":[{\"id\":\"g7\",\"name\":\"Shared\"," + files + "}]}";
+            web.Replies[Seven + "users/twitch/456"] = "{\"emote_set\":{\"emotes\":[{\"id\":\"s7\",\"name\":\"Dup\"," + files + "}]}}";
+            web.Replies[Seven + "users/kick/123"] = "{\"emote_set\":{\"emotes\":[{\"id\":\"k7\",\"name\":\"KickOnly\"," + files + "}]}," +
+                "\"user\":{\"connections\":[{\"platform\":\"KICK\",\"id\":\"123\"},{\"platform\":\"TWITCH\",\"id\":\"456\"}]}}";
+            web.Replies[Franker + "room/id/456"] = web.Replies[Franker + "room/melvezo"] = room;
+            web.Codes[Better + "users/twitch/456"] = HttpStatusCode.NotFound;
+            web.Codes[Seven + "users/twitch/789"] = HttpStatusCode.InternalServerError;
+            web.Replies[Better + "users/twitch/789"] = "{\"channelEmotes\":[{\"id\":\"b1\",\"code\":\"OnlyBetter\"}],\"sharedEmotes\":[]}";
+            return web;
+        }
+
+        [Theory]
+        [InlineData("twitch", "melvezo", "456")]
+        [InlineData("twitch", "melvezo", null)]
+        public async Task TwitchChannelSetsMergeOverGlobals(string platform, string login, string id) {
+            var codes = await EmoteCatalog.LoadAsync(platform, login, id);
+            Assert.Equal("https://cdn.7tv.app/emote/s7/2x.webp", codes["Dup"]);
+            Assert.Equal("https://cdn.frankerfacez.com/emote/98/2", codes["Shared"]);
+            Assert.Equal("https://cdn.betterttv.net/emote/54fa8f/2x", codes["(ditto)"]);
+            Assert.Equal(3, codes.Count);
+        }
+
+        [Fact]
+        public async Task KickUsesTheTwitchConnectionOfItsRecord() {
+            var codes = await EmoteCatalog.LoadAsync("kick", "foo", "123");
+            Assert.Equal("https://cdn.7tv.app/emote/k7/2x.webp", codes["KickOnly"]);
+            Assert.Equal("https://cdn.frankerfacez.com/emote/99/1", codes["Dup"]);
+        }
+
+        [Fact]
+        public async Task FailingServicesDoNotStopTheOthers() {
+            var codes = await EmoteCatalog.LoadAsync("twitch", "otro", "789");
+            Assert.Equal("https://cdn.betterttv.net/emote/b1/2x", codes["OnlyBetter"]);
+            Assert.Equal("https://cdn.7tv.app/emote/g7/2x.webp", codes["Shared"]);
+        }
+
+        [Fact]
+        public void ForDisplayResolvesWordsAndKeepsSpaces() {
+            var catalog = new Dictionary<string, string> { { "Kappa", "k.png" } };
+            var parts = ChatPart.ForDisplay(new[] { new ChatPart("hi  Kappa"), null, new ChatPart(""), new ChatPart("KEKW", "u.png") }, catalog);
+            Assert.Equal(new[] { "hi", "  ", "Kappa", "KEKW" }, parts.ConvertAll(p => p.Text));
+            Assert.Equal(new[] { null, null, "k.png", "u.png" }, parts.ConvertAll(p => p.Url));
+        }
+
+        [Theory]
+        [InlineData("https://files.kick.com/emotes/1/fullsize", true)]
+        [InlineData("https://static-cdn.jtvnw.net/emoticons/v2/25/default/dark/2.0", true)]
+        [InlineData("https://cdn.7tv.app/emote/a/2x.webp", true)]
+        [InlineData("https://cdn.betterttv.net/emote/a/2x", true)]
+        [InlineData("https://cdn.frankerfacez.com/emote/1/2", true)]
+        [InlineData("http://cdn.7tv.app/emote/a/2x.webp", false)]
+        [InlineData("https://cdn.7tv.app:8443/emote/a", false)]
+        [InlineData("https://user@cdn.7tv.app/emote/a", false)]
+        [InlineData("https://evil.cdn.7tv.app/emote/a", false)]
+        public void OnlyTheEmoteHostsAreFetched(string url, bool allowed) {
+            Assert.Equal(allowed, EmoteImages.IsEmoteUrl(url));
+        }
+
+        static byte[] Encode(SharpImage image, Action<SharpImage, Stream> save) {
+            using (image) using (var stream = new MemoryStream()) { save(image, stream); return stream.ToArray(); }
+        }
+
+        [Fact]
+        public void DecodesStillPngAndWebP() {
+            foreach (byte[] bytes in new[] {
+                Encode(new SharpImage(6, 3, new Rgba32(255, 0, 0)), (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsPng(i, s)),
+                Encode(new SharpImage(6, 3, new Rgba32(255, 0, 0)), (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsWebp(i, s, new SixLabors.ImageSharp.Formats.Webp.WebpEncoder { FileFormat = SixLabors.ImageSharp.Formats.Webp.WebpFileFormatType.Lossless })) })
+            using (var sprite = EmoteSprite.Decode(bytes)) {
+                Assert.False(sprite.Animated);
+                Assert.Equal(6 * 3 * 4, sprite.ByteSize);
+                Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), sprite.Frame(12345).GetPixel(2, 1).ToArgb());
+            }
+            Assert.ThrowsAny<Exception>(() => EmoteSprite.Decode(new byte[] { 1, 2, 3, 4, 5 }));
+        }
+
+        [Fact]
+        public void AnimatedGifLoopsByFrameDelays() {
+            var gif = new SharpImage(4, 2, new Rgba32(255, 0, 0));
+            using (var blue = new SharpImage(4, 2, new Rgba32(0, 0, 255))) gif.Frames.AddFrame(blue.Frames.RootFrame);
+            SixLabors.ImageSharp.MetadataExtensions.GetGifMetadata(gif.Frames[0].Metadata).FrameDelay = 20;
+            SixLabors.ImageSharp.MetadataExtensions.GetGifMetadata(gif.Frames[1].Metadata).FrameDelay = 30;
+            using (var sprite = EmoteSprite.Decode(Encode(gif, (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsGif(i, s)))) {
+                Assert.True(sprite.Animated);
+                Assert.Equal(4 * 2 * 4 * 2, sprite.ByteSize);
+                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(199).GetPixel(1, 1).ToArgb());
+                Assert.Equal(Color.Blue.ToArgb(), sprite.Frame(200).GetPixel(1, 1).ToArgb());
+                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(510).GetPixel(1, 1).ToArgb());
+            }
+        }
+
+        /// <summary>A fetched sprite is placed beside the text, within the width.</summary>
+        [Fact]
+        public void LayoutPlacesAFetchedSpriteBesideText() {
+            const string url = "https://cdn.7tv.app/emote/sprite/2x.webp";
+            var web = new FakeHandler().Into(Reflect.Get<HttpClient>(null, "client", typeof(EmoteImages)));
+            web.Files[url] = Encode(new SharpImage(64, 32, new Rgba32(0, 255, 0)), (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsPng(i, s));
+            using (var images = new EmoteImages())
+            using (var bitmap = new Bitmap(1, 1))
+            using (var g = Graphics.FromImage(bitmap))
+            using (var font = new Font("DejaVu Sans", 12F, GraphicsUnit.Pixel)) {
+                var loaded = new ManualResetEventSlim();
+                images.Updated += loaded.Set;
+                Assert.Null(images.Get(url));
+                Assert.True(loaded.Wait(5000));
+                var parts = new List<ChatPart> { new ChatPart("hola "), new ChatPart("Clap", url) };
+                var layout = new EmoteLayout(g, parts, images, font, StringFormat.GenericTypographic, 200, 100, 28);
+                Assert.Equal(28, layout.Height);
+                Assert.InRange(layout.Width, 57, 200);
+                layout.Draw(g, PointF.Empty, font, Brushes.White, StringFormat.GenericTypographic, 128, 0);
+            }
+        }
+    }
+}
