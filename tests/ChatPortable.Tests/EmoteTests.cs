@@ -17,6 +17,8 @@ namespace MelveZo.Tests {
 
         static FakeHandler CatalogData() {
             var web = new FakeHandler().Into(Reflect.Get<HttpClient>(null, "client", typeof(EmoteCatalog)));
+            // Global sets that other tests loaded without this handler are forgotten.
+            typeof(EmoteCatalog).GetField("globals", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             const string files = "\"data\":{\"host\":{\"files\":[{\"name\":\"1x.webp\"},{\"name\":\"2x.webp\"}]}}";
             const string room = "{\"room\":{\"twitch_id\":456,\"set\":99},\"sets\":{\"99\":{\"emoticons\":[" +
                 "{\"name\":\"Dup\",\"urls\":{\"1\":\"//cdn.frankerfacez.com/emote/99/1\"}},{\"name\":\"Shared\",\"urls\":{\"2\":\"//cdn.frankerfacez.com/emote/98/2\"}}]}}}";
