@@ -78,7 +78,7 @@ namespace MelveZo {
                     NumberStyles.None, CultureInfo.InvariantCulture, out chatroom) || chatroom != room) return;
             if (name == @"App\Events\StreamHostEvent") { PublishHost(data); return; }
 
-            string id = Convert.ToString(Field(data, "id"), CultureInfo.InvariantCulture) ?? "";
+            string id = Convert.ToString(Field(data, "id"), CultureInfo.InvariantCulture);
             DateTimeOffset created;
             if (!DateTimeOffset.TryParse(Text(data, "created_at"), CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal, out created)) created = received;
