@@ -30,7 +30,13 @@ namespace MelveZo.Tests {
             Assert.False(ChannelSettings.TryParse(platform, input, out result, out error));
             Assert.Null(result);
             Assert.Equal(message, error);
+        }
+
+        [Fact]
+        public void RefusesInputOverTheBoxLimit() {
+            ChannelSettings result; string error;
             Assert.False(ChannelSettings.TryParse("kick", new string('a', 2049), out result, out error));
+            Assert.Equal("El enlace es demasiado largo. Escribe solo el nombre del canal.", error);
         }
 
         [Fact]
