@@ -22,10 +22,10 @@ namespace MelveZo {
 
         /// <summary>
         /// MaxJsonLength also bounds the raw text length, and RecursionLimit the nesting depth, as
-        /// in TwitchChatView.Fields.
+        /// in TwitchChatView.Fields; the length is ChatView's 1 MiB buffer, for the channel lookup.
         /// </summary>
         readonly JavaScriptSerializer json = new JavaScriptSerializer {
-            MaxJsonLength = 256 * 1024,
+            MaxJsonLength = 1024 * 1024,
             RecursionLimit = 12
         };
         readonly HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);

@@ -43,8 +43,8 @@ namespace Microsoft.Web.WebView2.Core
     }
 
     public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive }
+    public enum CoreWebView2PermissionState { Deny }
+    public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
@@ -76,14 +76,13 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2DevToolsProtocolEventReceivedEventArgs> DevToolsProtocolEventReceived;
         internal void Raise(object sender, string json)
         {
-            DevToolsProtocolEventReceived?.Invoke(sender, new CoreWebView2DevToolsProtocolEventReceivedEventArgs(json));
+            if (DevToolsProtocolEventReceived != null) DevToolsProtocolEventReceived(sender, new CoreWebView2DevToolsProtocolEventReceivedEventArgs(json));
         }
     }
 
     public class CoreWebView2
     {
         readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> receivers = new Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver>(StringComparer.Ordinal);
-        readonly List<string> scripts = new List<string>();
         readonly Timer feed = new Timer { Interval = 1000 };
         Queue<string> pending = new Queue<string>();
 
@@ -109,21 +108,17 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson) { return Task.FromResult("{}"); }
 
-        /// <summary>Kept, never run.</summary>
-        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-        {
-            scripts.Add(javaScript);
-            return Task.FromResult("script" + scripts.Count);
-        }
+        /// <summary>Never run.</summary>
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) { return Task.FromResult(""); }
 
         public void PostWebMessageAsJson(string webMessageAsJson) { }
 
         public void Navigate(string uri)
         {
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
-            NavigationStarting?.Invoke(this, starting);
+            if (NavigationStarting != null) NavigationStarting(this, starting);
             feed.Stop();
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(!starting.Cancel));
+            if (NavigationCompleted != null) NavigationCompleted(this, new CoreWebView2NavigationCompletedEventArgs(!starting.Cancel));
             string file = Environment.GetEnvironmentVariable("WEBVIEW2_DEVTOOLS_EVENTS");
             if (starting.Cancel || string.IsNullOrEmpty(file) || !File.Exists(file)) return;
             pending = new Queue<string>(File.ReadAllLines(file));

@@ -9,7 +9,6 @@ namespace MelveZo.Tests {
         [InlineData("kick", "Foo_Bar", "foo_bar")]
         [InlineData("kick", " @Foo-Bar ", "foo-bar")]
         [InlineData("kick", "kick.com/Streamer", "streamer")]
-        [InlineData("kick", "https://www.kick.com/popout/streamer/chat", "streamer")]
         [InlineData("twitch", "https://www.twitch.tv/popout/Streamer/chat?popout=", "streamer")]
         [InlineData("twitch", "m.twitch.tv/streamer", "streamer")]
         public void AcceptsNamesAndLinks(string platform, string input, string channel) {

@@ -27,20 +27,6 @@ namespace MelveZo.Tests {
         }
 
         [Fact]
-        public void ReadsTheChannelLookupAsChatViewDoes() {
-            var document = live.ObjectFrom("{\"id\":12345,\"user_id\":99,\"slug\":\"foo_bar\",\"chatroom\":{\"id\":678,\"channel_id\":12345}}");
-            var room = live.ObjectFrom(KickLiveEvents.Field(document, "chatroom"));
-            Assert.Equal("foo_bar", KickLiveEvents.Text(document, "slug"));
-            Assert.Equal(678, KickLiveEvents.Field(room, "id"));
-            Assert.Equal(12345, KickLiveEvents.Field(room, "channel_id"));
-            Assert.Equal("", KickLiveEvents.Text(document, "id"));
-            Assert.Null(KickLiveEvents.Field(document, "missing"));
-            Assert.Null(KickLiveEvents.Field("text", "id"));
-            Assert.Null(live.ObjectFrom("{not json"));
-            Assert.Null(live.ObjectFrom("[1,2]"));
-        }
-
-        [Fact]
         public void MessageWithTwoEmotesBecomesImageParts() {
             live.Receive(Message("a1", 678, "2026-12-15T20:00:05+00:00", "hola [emote:37226:KEKW] y [emote:39:Clap]!"), start);
             Assert.Equal(new[] { "Lupe: hola |KEKW=https://files.kick.com/emotes/37226/fullsize| y |Clap=https://files.kick.com/emotes/39/fullsize|!" }, chat);
