@@ -19,6 +19,7 @@ using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
+using SkiaSharp;
 
 namespace MelveZo
 {
@@ -379,15 +380,15 @@ namespace MelveZo
 
     /// <summary>
     /// One decoded emote image with its own 32 bpp bitmaps, one for each frame, so no stream or
-    /// byte array stays tied to them. PNG, GIF and JPEG go through System.Drawing; WebP, which it
-    /// cannot read, through ImageSharp, which reads still WebP only.
+    /// byte array stays tied to them. SkiaSharp's codec reads every format, PNG, GIF, JPEG and
+    /// WebP, still or animated.
     /// </summary>
     internal sealed class EmoteSprite : IDisposable
     {
-        private const int FrameDelayTag = 0x5100;
         private readonly Bitmap[] frames;
         /// <summary>
-        /// Milliseconds each frame stays; a missing or zero GIF delay counts as 100 ms.
+        /// Milliseconds each frame stays; a delay of 10 ms or less counts as 100 ms, as browsers
+        /// show such GIFs.
         /// </summary>
         private readonly int[] delays;
         private readonly long loop;
@@ -405,53 +406,45 @@ namespace MelveZo
         internal long ByteSize { get { return (long)Width * Height * 4 * frames.Length; } }
 
         /// <summary>
-        /// Throws on anything it cannot decode, an animated WebP included.
+        /// Throws on anything it cannot decode.
         /// </summary>
         internal static EmoteSprite Decode(byte[] bytes)
         {
-            if (bytes.Length >= 12 && bytes[0] == 'R' && bytes[1] == 'I' && bytes[2] == 'F' && bytes[3] == 'F'
-                && bytes[8] == 'W' && bytes[9] == 'E' && bytes[10] == 'B' && bytes[11] == 'P') return DecodeWebP(bytes);
-            using (var stream = new System.IO.MemoryStream(bytes))
-            using (var image = Image.FromStream(stream))
+            using (var data = SKData.CreateCopy(bytes))
+            using (var codec = SKCodec.Create(data))
             {
-                // GDI+ lists a GIF's frames under time and libgdiplus under page: the first listed
-                // dimension holds them.
-                var dimension = new FrameDimension(image.FrameDimensionsList[0]);
-                int count = image.GetFrameCount(dimension);
-                var frames = new Bitmap[count];
-                var delays = new int[count];
-                for (int i = 0; i < count; i++)
+                if (codec == null) throw new ArgumentException("No es una imagen.", "bytes");
+                // A still image lists no frames. Bgra8888 unpremultiplied is the byte layout of a
+                // 32 bpp ARGB bitmap.
+                SKCodecFrameInfo[] info = codec.FrameInfo;
+                var target = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+                var area = new Rectangle(0, 0, target.Width, target.Height);
+                var frames = new Bitmap[Math.Max(1, info.Length)];
+                var delays = new int[frames.Length];
+                for (int i = 0; i < frames.Length; i++)
                 {
-                    if (count > 1) image.SelectActiveFrame(dimension, i);
-                    frames[i] = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
-                    using (var g = Graphics.FromImage(frames[i]))
+                    int required = info.Length > 0 ? info[i].RequiredFrame : -1;
+                    frames[i] = new Bitmap(target.Width, target.Height, PixelFormat.Format32bppArgb);
+                    BitmapData pixels = frames[i].LockBits(area, ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+                    try
                     {
-                        g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                        g.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
+                        // A frame drawn over an earlier one starts from that frame's raw bytes.
+                        if (required >= 0)
+                        {
+                            BitmapData earlier = frames[required].LockBits(area, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                            var copy = new byte[earlier.Stride * target.Height];
+                            Marshal.Copy(earlier.Scan0, copy, 0, copy.Length);
+                            frames[required].UnlockBits(earlier);
+                            Marshal.Copy(copy, 0, pixels.Scan0, copy.Length);
+                        }
+                        var result = codec.GetPixels(target, pixels.Scan0, pixels.Stride, new SKCodecOptions(i, required));
+                        if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput) throw new InvalidOperationException(result.ToString());
                     }
-                    // GDI+ lists every frame's delay at once, libgdiplus only the active frame's.
-                    byte[] times = count > 1 && Array.IndexOf(image.PropertyIdList, FrameDelayTag) >= 0 ? image.GetPropertyItem(FrameDelayTag).Value : null;
-                    int at = times != null && times.Length >= 4 * count ? 4 * i : 0;
-                    int delay = times != null && times.Length >= at + 4 ? BitConverter.ToInt32(times, at) * 10 : 0;
-                    delays[i] = delay > 0 ? delay : 100;
+                    finally { frames[i].UnlockBits(pixels); }
+                    int delay = info.Length > 0 ? info[i].Duration : 0;
+                    delays[i] = delay > 10 ? delay : 100;
                 }
                 return new EmoteSprite(frames, delays);
-            }
-        }
-
-        private static EmoteSprite DecodeWebP(byte[] bytes)
-        {
-            using (var image = SixLabors.ImageSharp.Image.Load<SixLabors.ImageSharp.PixelFormats.Bgra32>(bytes))
-            {
-                // Bgra32 has the byte order of a 32 bpp ARGB bitmap row.
-                var pixels = new byte[image.Width * image.Height * 4];
-                image.CopyPixelDataTo(pixels);
-                var frame = new Bitmap(image.Width, image.Height, PixelFormat.Format32bppArgb);
-                BitmapData data = frame.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-                for (int y = 0; y < image.Height; y++)
-                    Marshal.Copy(pixels, y * image.Width * 4, data.Scan0 + y * data.Stride, image.Width * 4);
-                frame.UnlockBits(data);
-                return new EmoteSprite(new[] { frame }, new[] { 100 });
             }
         }
 

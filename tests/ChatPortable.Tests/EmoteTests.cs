@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using SixLabors.ImageSharp.PixelFormats;
+using SkiaSharp;
 using Xunit;
-using SharpImage = SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>;
 
 namespace MelveZo.Tests {
     public class EmoteTests {
+        const string AnimatedWebP = "UklGRoQAAABXRUJQVlA4WAoAAAACAAAAAwAAAQAAQU5JTQYAAAAAAAAAAABBTk1GKAAAAAAAAAAAAAMAAAEAAMgAAAJWUDhMDwAAAC8DQAAABxD9j/4HIqL/AQBBTk1GKAAAAAAAAAAAAAEAAAEAACwBAABWUDhMDwAAAC8BQAAABxDR//4HIqL/AQA=";
         const string Seven = "https://7tv.io/v3/", Better = "https://api.betterttv.net/3/cached/", Franker = "https://api.frankerfacez.com/v1/";
         /// <summary>Installs the fake network for EmoteCatalog before any test of this class runs.</summary>
         static EmoteTests() {
@@ -76,44 +75,47 @@ namespace MelveZo.Tests {
             Assert.Equal(allowed, EmoteImages.IsEmoteUrl(url));
         }
 
-        static byte[] Encode(SharpImage image, Action<SharpImage, Stream> save) {
-            using (image) using (var stream = new MemoryStream()) { save(image, stream); return stream.ToArray(); }
-        }
-
+        /// <summary>Half-transparent pixels keep their colour, so the bitmap is filled unpremultiplied.</summary>
         [Fact]
         public void DecodesStillPngAndWebP() {
-            foreach (byte[] bytes in new[] {
-                Encode(new SharpImage(6, 3, new Rgba32(255, 0, 0)), (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsPng(i, s)),
-                Encode(new SharpImage(6, 3, new Rgba32(255, 0, 0)), (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsWebp(i, s, new SixLabors.ImageSharp.Formats.Webp.WebpEncoder { FileFormat = SixLabors.ImageSharp.Formats.Webp.WebpFileFormatType.Lossless })) })
-            using (var sprite = EmoteSprite.Decode(bytes)) {
-                Assert.False(sprite.Animated);
-                Assert.Equal(6 * 3 * 4, sprite.ByteSize);
-                Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), sprite.Frame(12345).GetPixel(2, 1).ToArgb());
+            using (var bitmap = new SKBitmap(new SKImageInfo(6, 3, SKColorType.Rgba8888, SKAlphaType.Unpremul)))
+            using (var pixmap = bitmap.PeekPixels()) {
+                bitmap.Erase(new SKColor(255, 0, 0, 128));
+                foreach (SKData encoded in new[] { pixmap.Encode(SKEncodedImageFormat.Png, 100), pixmap.Encode(new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossless, 100)) })
+                using (encoded)
+                using (var sprite = EmoteSprite.Decode(encoded.ToArray())) {
+                    Assert.False(sprite.Animated);
+                    Assert.Equal(6 * 3 * 4, sprite.ByteSize);
+                    Assert.Equal(Color.FromArgb(128, 255, 0, 0).ToArgb(), sprite.Frame(12345).GetPixel(2, 1).ToArgb());
+                }
             }
             Assert.ThrowsAny<Exception>(() => EmoteSprite.Decode(new byte[] { 1, 2, 3, 4, 5 }));
         }
 
-        [Fact]
-        public void AnimatedGifLoopsByFrameDelays() {
-            var gif = new SharpImage(4, 2, new Rgba32(255, 0, 0));
-            using (var blue = new SharpImage(4, 2, new Rgba32(0, 0, 255))) gif.Frames.AddFrame(blue.Frames.RootFrame);
-            SixLabors.ImageSharp.MetadataExtensions.GetGifMetadata(gif.Frames[0].Metadata).FrameDelay = 20;
-            SixLabors.ImageSharp.MetadataExtensions.GetGifMetadata(gif.Frames[1].Metadata).FrameDelay = 30;
-            using (var sprite = EmoteSprite.Decode(Encode(gif, (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsGif(i, s)))) {
+        /// <summary>
+        /// 4x2 red, then its left half in blue over it: the WebP for 200 ms and 300 ms, the GIF for
+        /// 10 ms, shown as 100 ms, and 300 ms.
+        /// </summary>
+        [Theory]
+        [InlineData(AnimatedWebP, 200)]
+        [InlineData("R0lGODlhBAACAIEAAP8AAAAAAAAAAAAAACH/C05FVFNDQVBFMi4wAwEAAAAh+QQAAQAAACwAAAAABAACAAAIBwABCBwoMCAAIfkEAB4AAAAsAAAAAAIAAgCB/wAAAAD/AAAAAAAACAYAAwgMEBAAOw==", 100)]
+        public void AnimatedImagesLoopByFrameDelays(string image, int second) {
+            using (var sprite = EmoteSprite.Decode(Convert.FromBase64String(image))) {
                 Assert.True(sprite.Animated);
                 Assert.Equal(4 * 2 * 4 * 2, sprite.ByteSize);
-                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(199).GetPixel(1, 1).ToArgb());
-                Assert.Equal(Color.Blue.ToArgb(), sprite.Frame(200).GetPixel(1, 1).ToArgb());
-                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(510).GetPixel(1, 1).ToArgb());
+                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(second - 1).GetPixel(1, 1).ToArgb());
+                Assert.Equal(Color.Blue.ToArgb(), sprite.Frame(second).GetPixel(1, 1).ToArgb());
+                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(second).GetPixel(3, 1).ToArgb());
+                Assert.Equal(Color.Red.ToArgb(), sprite.Frame(second + 310).GetPixel(1, 1).ToArgb());
             }
         }
 
-        /// <summary>A fetched sprite is placed beside the text, within the width.</summary>
+        /// <summary>A fetched animated sprite is placed beside the text, within the width.</summary>
         [Fact]
         public void LayoutPlacesAFetchedSpriteBesideText() {
             const string url = "https://cdn.7tv.app/emote/sprite/2x.webp";
             var web = new FakeHandler().Into(Reflect.Get<HttpClient>(null, "client", typeof(EmoteImages)));
-            web.Files[url] = Encode(new SharpImage(64, 32, new Rgba32(0, 255, 0)), (i, s) => SixLabors.ImageSharp.ImageExtensions.SaveAsPng(i, s));
+            web.Files[url] = Convert.FromBase64String(AnimatedWebP);
             using (var images = new EmoteImages())
             using (var bitmap = new Bitmap(1, 1))
             using (var g = Graphics.FromImage(bitmap))
@@ -126,6 +128,7 @@ namespace MelveZo.Tests {
                 var layout = new EmoteLayout(g, parts, images, font, StringFormat.GenericTypographic, 200, 100, 28);
                 Assert.Equal(28, layout.Height);
                 Assert.InRange(layout.Width, 57, 200);
+                Assert.True(layout.Animated);
                 layout.Draw(g, PointF.Empty, font, Brushes.White, StringFormat.GenericTypographic, 128, 0);
             }
         }
