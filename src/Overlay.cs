@@ -361,14 +361,14 @@ namespace MelveZo {
 
 		/// <summary>
 		/// Applies the capture affinity to the pop-up window first and then to this form. If only
-		/// the first succeeds, the pop-ups go back to the current exclude state so both windows
-		/// still match, and false is returned.
+		/// the first succeeds, the pop-ups go back to the opposite of next, the state both windows
+		/// were in, so they still match, and false is returned.
 		/// </summary>
 		private bool SetCaptureExclusion(bool next) {
 			uint flags = (uint)(next ? ExcludeFromCapture : 0);
 			if (!Native.SetWindowDisplayAffinity(bubbles.Handle, flags)) return false;
 			if (Native.SetWindowDisplayAffinity(Handle, flags)) return true;
-			Native.SetWindowDisplayAffinity(bubbles.Handle, (uint)(exclude ? ExcludeFromCapture : 0));
+			Native.SetWindowDisplayAffinity(bubbles.Handle, (uint)(next ? 0 : ExcludeFromCapture));
 			return false;
 		}
 
