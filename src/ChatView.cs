@@ -183,12 +183,12 @@ namespace MelveZo {
                 var document = live.ObjectFrom(await response.Content.ReadAsStringAsync());
                 if (IsDisposed || Disposing) return false;
                 var room = live.ObjectFrom(KickLiveEvents.Field(document, "chatroom"));
-                string chatroomId = Convert.ToString(KickLiveEvents.Field(document, "id"), CultureInfo.InvariantCulture);
+                string channelId = Convert.ToString(KickLiveEvents.Field(document, "id"), CultureInfo.InvariantCulture);
                 string roomChannelId = Convert.ToString(KickLiveEvents.Field(room, "channel_id"), CultureInfo.InvariantCulture);
                 long id;
                 if (!String.Equals(KickLiveEvents.Text(document, "slug"), channel,
-                        StringComparison.OrdinalIgnoreCase) || chatroomId.Length == 0
-                        || roomChannelId != chatroomId
+                        StringComparison.OrdinalIgnoreCase) || channelId.Length == 0
+                        || roomChannelId != channelId
                         || !long.TryParse(Convert.ToString(KickLiveEvents.Field(room, "id"), CultureInfo.InvariantCulture),
                             NumberStyles.None, CultureInfo.InvariantCulture, out id) || id <= 0) {
                     ShowNotice("Kick aún no muestra una sala de chat para @" + channel + ".", true);

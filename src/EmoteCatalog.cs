@@ -39,7 +39,7 @@ namespace MelveZo
             UseCookies = false,
             AllowAutoRedirect = false,
             SslProtocols = SslProtocols.Tls12,
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
         })
         {
             // A slow service cancels the request, and Fetch turns that cancellation into a Failed
@@ -82,18 +82,18 @@ namespace MelveZo
             string sourceId = Numeric(platformUserId);
             // Placeholders let WhenAll always receive three tasks, even when a source is not
             // queried.
-            Task<Part> current = Empty();
+            Task<Part> sevenChannel = Empty();
             Task<Part> betterChannel = Empty();
             Task<Part> frankerChannel = Empty();
             if ((twitch || kick) && sourceId != null)
             {
                 string owner = twitch ? "twitch/" : "kick/";
-                current = Fetch(SevenTv + "users/" + owner + sourceId, ReadSeven);
+                sevenChannel = Fetch(SevenTv + "users/" + owner + sourceId, ReadSeven);
             }
             // For "kick" the user record must finish first, because its connections carry the
             // twitch ID. For example, kick user 123 has a TWITCH connection with id 456, so
             // twitchId becomes "456".
-            string twitchId = twitch ? sourceId : kick ? (await current.ConfigureAwait(false)).TwitchId : null;
+            string twitchId = twitch ? sourceId : kick ? (await sevenChannel.ConfigureAwait(false)).TwitchId : null;
             if (twitchId != null)
             {
                 frankerChannel = Fetch(Franker + "room/id/" + twitchId, ReadFranker);
@@ -108,12 +108,12 @@ namespace MelveZo
                 if (twitchId != null)
                 {
                     betterChannel = Fetch(BetterTtv + "users/twitch/" + twitchId, ReadBetter);
-                    current = Fetch(SevenTv + "users/twitch/" + twitchId, ReadSeven);
+                    sevenChannel = Fetch(SevenTv + "users/twitch/" + twitchId, ReadSeven);
                 }
             }
             // Merge order follows this array. Later parts overwrite earlier ones on a shared code,
             // so the first service's channel set wins.
-            Part[] parts = await Task.WhenAll(frankerChannel, betterChannel, current).ConfigureAwait(false);
+            Part[] parts = await Task.WhenAll(frankerChannel, betterChannel, sevenChannel).ConfigureAwait(false);
             Part[] global = await g.ConfigureAwait(false);
             Dictionary<string, string> output = new Dictionary<string, string>(StringComparer.Ordinal);
             // Globals are merged before channel parts so that a channel code replaces a global

@@ -134,10 +134,10 @@ namespace MelveZo
                 // The room id appears in PRIVMSG, USERNOTICE and ROOMSTATE; it is forwarded
                 // once per change rather than once per message.
                 string roomId = Tag(tags, "room-id");
-                ulong count;
+                ulong roomNumber;
                 // The id must be 1 to 20 digits and parse as a nonzero ulong. An invalid id leaves
                 // lastRoomId unchanged.
-                if (roomId != lastRoomId && roomId.Length <= 20 && ulong.TryParse(roomId, NumberStyles.None, CultureInfo.InvariantCulture, out count) && count > 0)
+                if (roomId != lastRoomId && roomId.Length <= 20 && ulong.TryParse(roomId, NumberStyles.None, CultureInfo.InvariantCulture, out roomNumber) && roomNumber > 0)
                 {
                     lastRoomId = roomId;
                     if (RoomIdentified != null) RoomIdentified(roomId);

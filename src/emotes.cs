@@ -206,9 +206,9 @@ namespace MelveZo
         /// </summary>
         internal static bool IsEmoteUrl(string url)
         {
-            Uri useri;
-            if (!Uri.TryCreate(url, UriKind.Absolute, out useri) || useri.Scheme != "https" || !useri.IsDefaultPort || useri.UserInfo.Length != 0) return false;
-            switch (useri.Host)
+            Uri uri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) || uri.Scheme != "https" || !uri.IsDefaultPort || uri.UserInfo.Length != 0) return false;
+            switch (uri.Host)
             {
                 case "files.kick.com": case "static-cdn.jtvnw.net": case "cdn.7tv.app": case "cdn.betterttv.net": case "cdn.frankerfacez.com": return true;
                 default: return false;
