@@ -107,7 +107,7 @@ public sealed class MessageToasts : Form {
 			var value = base.CreateParams;
 			// ExStyle is set here because these bits must be present when the window handle is
 			// created.
-			value.ExStyle |= 0x00080000 | 0x00000020 | 0x00000080 | 0x08000000;
+			value.ExStyle |= Native.Layered | Native.Transparent | 0x00000080 | Native.NoActivate;
 			value.ExStyle &= ~0x00040000;
 			return value;
 		}
@@ -171,7 +171,7 @@ public sealed class MessageToasts : Form {
 
 	public void RefreshZOrder() {
 		// Does nothing while the window is hidden.
-		if (Visible) SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010);
+		if (Visible) SetWindowPos(Handle, Native.Topmost, 0, 0, 0, 0, Native.KeepPlace);
 	}
 
 	void RenderCards(long now) {

@@ -69,7 +69,7 @@ namespace MelveZo {
 			// Settings are loaded before the layout is built so the saved bounds replace the
 			// default corner placement.
 			locked = !showHistory;
-			Text = "MelveZo · Chat para stream";
+			Text = Program.Caption;
 			Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 			FormBorderStyle = FormBorderStyle.None;
 			StartPosition = FormStartPosition.Manual;
