@@ -408,20 +408,18 @@ namespace MelveZo {
 
 			var opacity = new ToolStripMenuItem("Opacidad");
 			foreach (int level in new[] { 60, 75, 85, 92, 100 }) {
-				int value = level;
 				opacity.DropDownItems.Add(new ToolStripMenuItem(level + " %", null, (s, e) => {
-					alpha = value; ApplyOpacity(); SaveSettings();
-				}) { Checked = value == alpha });
+					alpha = level; ApplyOpacity(); SaveSettings();
+				}) { Checked = level == alpha });
 			}
 			menu.Items.Add(opacity);
 
 			var place = new ToolStripMenuItem("Mover a pantalla");
 			int screenNumber = 0;
 			foreach (Screen screen in Screen.AllScreens) {
-				Screen target = screen;
 				place.DropDownItems.Add(new ToolStripMenuItem(
 					"Pantalla " + (++screenNumber) + (screen.Primary ? " · principal" : ""), null, (s, e) => {
-						Bounds = Corner(target, Size);
+						Bounds = Corner(screen, Size);
 						if (!Visible) Show();
 						SaveSettings();
 					}) { Checked = screen.DeviceName == Screen.FromControl(this).DeviceName });
@@ -480,10 +478,9 @@ namespace MelveZo {
 			// instead.
 			if (m.Msg == Program.Reopen && initialized) ShowForEditing();
 			else if (m.Msg == HotKeyMessage && initialized) {
-				IntPtr key = m.WParam;
 				// If the form is hidden, the mode hotkey reopens it in editing mode; otherwise it
 				// switches between the two modes.
-				if (key.ToInt32() == ModeKey) { if (!Visible) ShowForEditing(); else SetMode(!locked); }
+				if (m.WParam.ToInt32() == ModeKey) { if (!Visible) ShowForEditing(); else SetMode(!locked); }
 				else if (m.WParam.ToInt32() == HideKey) ToggleVisibility();
 			} else base.WndProc(ref m);
 		}
