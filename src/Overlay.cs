@@ -194,7 +194,7 @@ namespace MelveZo {
 			channel = next;
 			// Any platform value other than "twitch" gets the generic ChatView, which matches
 			// PlatformLabel showing "Kick" for everything else.
-			source = next.Platform == "twitch" ? (IChatSource)new TwitchChatView(next.Channel) : new ChatView(next.Channel);
+			source = next.Platform == "twitch" ? new TwitchChatView(next.Channel) : new ChatView(next.Channel);
 			chat = (UserControl)source;
 			chat.Dock = DockStyle.Fill;
 			chat.Margin = Padding.Empty;

@@ -10,7 +10,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Net.Http;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;

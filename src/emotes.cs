@@ -9,14 +9,12 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Authentication;
-using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Core;
 using SkiaSharp;
